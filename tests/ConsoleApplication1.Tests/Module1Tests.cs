@@ -16,6 +16,8 @@ public class Module1Tests
 {
     private const string TcpKey = "SYSTEM\\CurrentControlSet\\Control\\Terminal Server\\Wds\\rdpwd\\Tds\\tcp";
     private const string RdpTcpKey = "SYSTEM\\CurrentControlSet\\Control\\Terminal Server\\WinStations\\RDP-Tcp";
+    private const string SessionEnvKey = "SYSTEM\\CurrentControlSet\\Services\\SessionEnv";
+    private const string TermServiceKey = "SYSTEM\\CurrentControlSet\\Services\\TermService";
 
     private static readonly string BaseDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
@@ -112,5 +114,28 @@ public class Module1Tests
             Assert.Equal("int", (string)value.Attribute("type"));
             Assert.Equal(port.ToString(), value.Value);
         }
+    }
+
+    [Fact]
+    public void RestartsBothServices()
+    {
+        string registry = CopySeed();
+        File.WriteAllText(ValuesFile(registry, TermServiceKey), "<values>\n<value name=\"Status\"\ntype=\"int\">1</value>\n</values>\n");
+        string output = Run(registry, FreePort() + "\n");
+        Assert.Contains("正在停止Remote Desktop Configuration服务\n服务已停止。\n正在启动Remote Desktop Configuration服务\n服务已启动并运行。", output);
+        Assert.DoesNotContain("正在停止Remote Desktop Services服务", output);
+        Assert.Contains("正在启动Remote Desktop Services服务\n服务已启动并运行。。", output);
+        Assert.Equal("4", ReadValue(registry, SessionEnvKey, "Status").Value);
+        Assert.Equal("4", ReadValue(registry, TermServiceKey, "Status").Value);
+    }
+
+    [Fact]
+    public void AMissingServiceIsReportedAndTheProgramStillEnds()
+    {
+        string registry = CopySeed();
+        Directory.Delete(Path.GetDirectoryName(ValuesFile(registry, TermServiceKey)), true);
+        string output = Run(registry, FreePort() + "\n");
+        Assert.Contains("服务已启动并运行。\n操作服务时发生错误: ", output);
+        Assert.Contains("建议手动重启电脑\n完成，按任意键退出。", output);
     }
 }
