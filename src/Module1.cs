@@ -57,9 +57,18 @@ internal sealed class Module1
         {
             Console.Write("请输入新端口（0 退出）：");
             // Conversion.Val reads the leading number and ignores trailing text, so "3389abc"
-            // gives 3389 and non-numeric input gives 0, which exits. Rounding then checked
-            // conversion throws OverflowException for values beyond int range.
-            num = checked((int)Math.Round(Conversion.Val(Console.ReadLine())));
+            // gives 3389 and non-numeric input gives 0, which exits. A number beyond int range
+            // throws OverflowException and is refused like any other invalid port.
+            string input = Console.ReadLine();
+            try
+            {
+                num = checked((int)Math.Round(Conversion.Val(input)));
+            }
+            catch (OverflowException)
+            {
+                Console.WriteLine(input + " 为无效的端口号，请更换其它端口。");
+                continue;
+            }
             if (num == 0)
             {
                 return;

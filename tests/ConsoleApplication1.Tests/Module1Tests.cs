@@ -90,8 +90,9 @@ public class Module1Tests
         string registry = CopySeed();
         try
         {
-            string output = Run(registry, "70000\n" + used + "\n0\n");
+            string output = Run(registry, "70000\n99999999999\n" + used + "\n0\n");
             Assert.Contains("70000 为无效的端口号，请更换其它端口。", output);
+            Assert.Contains("99999999999 为无效的端口号，请更换其它端口。", output);
             Assert.Contains(used + " 端口已被占用，请更换其它端口。", output);
         }
         finally
