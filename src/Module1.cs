@@ -171,9 +171,7 @@ internal sealed class Module1
             {
                 Console.WriteLine("正在停止Remote Desktop Services服务");
                 service.Stop();
-                // Unlike the other waits, this one has no timeout and blocks until the service
-                // reports Stopped.
-                service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped);
+                service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                 Console.WriteLine("服务已停止。");
             }
 

@@ -50,11 +50,6 @@ public class ServiceController
         SetStatus(ServiceControllerStatus.Running);
     }
 
-    public void WaitForStatus(ServiceControllerStatus desiredStatus)
-    {
-        WaitForStatus(desiredStatus, TimeSpan.MaxValue);
-    }
-
     public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
     {
         Stopwatch waited = Stopwatch.StartNew();
