@@ -18,12 +18,11 @@ internal sealed class Module1
         // outbound connections and UDP are not considered.
         IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
         IPEndPoint[] activeTcpListeners = ipGlobalProperties.GetActiveTcpListeners();
-        IPEndPoint[] array = activeTcpListeners;
         // Any listener on the port counts as in use, whatever its address, so the loop stops at
         // the first match.
-        foreach (IPEndPoint iPEndPoint in array)
+        foreach (IPEndPoint endPoint in activeTcpListeners)
         {
-            if (iPEndPoint.Port == port)
+            if (endPoint.Port == port)
             {
                 result = true;
                 break;
