@@ -90,9 +90,9 @@ internal sealed class Module1
                 }
                 continue;
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex3);
+                ProjectData.SetProjectError(ex);
                 Console.WriteLine("判断端口合法性及检查端口是否被占用时出错。");
                 Console.Read();
                 ProjectData.EndApp();
@@ -113,9 +113,9 @@ internal sealed class Module1
             registryKey.SetValue("PortNumber", num, RegistryValueKind.DWord);
             registryKey.Close();
         }
-        catch (Exception ex5)
+        catch (Exception ex)
         {
-            ProjectData.SetProjectError(ex5);
+            ProjectData.SetProjectError(ex);
             Console.WriteLine("修改注册表时出错。");
             Console.Read();
             ProjectData.EndApp();
