@@ -76,7 +76,7 @@ internal sealed class Module1
             {
                 // The round trip through a string always parses, so in effect only the range 1 to
                 // 65535 is checked here.
-                if (!(int.TryParse(Conversions.ToString(num), out var result) && result >= 1 && result <= 65535))
+                if (!(int.TryParse(Conversions.ToString(num), out var result) && result >= 1 && result <= IPEndPoint.MaxPort))
                 {
                     Console.WriteLine(Conversions.ToString(num) + " 为无效的端口号，请更换其它端口。");
                 }
